@@ -134,7 +134,10 @@ namespace TLVProtocal
 
             _tcp = tcp;
 
-            var connection = new TcpConnection((IPEndPoint)tcp.Client.RemoteEndPoint);
+            var remote = (IPEndPoint)tcp.Client.RemoteEndPoint;
+            if (remote.Address.IsIPv4MappedToIPv6) remote = new IPEndPoint(remote.Address.MapToIPv4(), remote.Port);
+
+            var connection = new TcpConnection(remote);
 
             _provider.Connected(connection);
 
