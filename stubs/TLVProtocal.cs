@@ -119,18 +119,23 @@ namespace TLVProtocal
         {
             var tcp = new TcpClient { NoDelay = _noDelay };
 
-            try
+            // The connect blocks this thread and needs no other. One that has not finished in time is
+            // cut off by closing the socket under it; state tells which came first (1 connected, 2 time).
+            var state = 0;
+            using (new Timer(_ => { if (Interlocked.CompareExchange(ref state, 2, 0) == 0) tcp.Dispose(); }, null, _timeout, Timeout.Infinite))
             {
-                using (var timeout = new CancellationTokenSource(_timeout))
+                try
                 {
-                    tcp.ConnectAsync(ip, port, timeout.Token).AsTask().Wait();
+                    tcp.Connect(ip, port);
+                }
+                catch
+                {
+                    tcp.Dispose();
+                    return false;
                 }
             }
-            catch
-            {
-                tcp.Dispose();
-                return false;
-            }
+
+            if (Interlocked.CompareExchange(ref state, 1, 0) != 0) return false;
 
             _tcp = tcp;
 
