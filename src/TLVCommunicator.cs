@@ -53,17 +53,25 @@ namespace RTCommunicatorTLV
 
             if (!client.Initialize(this, false, 500)) return false;
 
-            // Connecting runs in the background and retries every second without end, so true here
-            // means only that the attempt started. _client stays null until the link opens, and
-            // SelectConfigFile fails until then.
+            // Connecting runs in the background and retries every second until the link opens or
+            // CloseService releases the client, so true here means only that the attempt started.
+            // _client is kept at once, so a second StartService fails, and SelectConfigFile fails
+            // until the link opens.
+            _client = client;
+
             Task.Factory.StartNew(() =>
             {
-                while (!client.Open(ip, (ushort)port))
+                while (_client == client && !client.Open(ip, (ushort)port))
                 {
                     Thread.Sleep(1000);
                 }
 
-                _client = client;
+                // Released while connecting: a link that opened all the same is closed again.
+                if (_client != client)
+                {
+                    client.Dispose();
+                    return;
+                }
 
                 _provider?.Connected(ip, port);
             });
@@ -293,13 +301,12 @@ namespace RTCommunicatorTLV
 
         void ITlvProvider.Connected(TcpConnection connection)
         {
-            // This does not check _provider for null, unlike the notify paths.
-            _provider.Connected(connection.RemoteEndPoint.Address.ToString(), connection.RemoteEndPoint.Port);
+            _provider?.Connected(connection.RemoteEndPoint.Address.ToString(), connection.RemoteEndPoint.Port);
         }
 
         void ITlvProvider.Disconnected(TcpConnection connection)
         {
-            _provider.DisConnected(connection.RemoteEndPoint.Address.ToString(), connection.RemoteEndPoint.Port);
+            _provider?.DisConnected(connection.RemoteEndPoint.Address.ToString(), connection.RemoteEndPoint.Port);
         }
 
         private readonly ConcurrentDictionary<byte, Timer> _DisconnectNotifyTimer = new ConcurrentDictionary<byte, Timer>();

@@ -2,6 +2,8 @@ using RTCommunicatorBase;
 using RTCommunicatorTLV;
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using TLVProtocal;
@@ -164,6 +166,24 @@ namespace Tests
                 Assert.Null(link.Read());
                 Assert.True(link.Communicator.Initialize(new RecordingProvider()));
             }
+
+            // Closed while the connect still retries: a second start is refused, and no link opens later.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var communicator = new RTCommunicator_TLV();
+            Assert.True(communicator.Initialize(new RecordingProvider()));
+            Assert.True(communicator.StartService("127.0.0.1", port));
+            Assert.False(communicator.StartService("127.0.0.1", port));
+            Assert.True(communicator.CloseService());
+
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Thread.Sleep(1500);
+            Assert.False(listener.Pending());
+            listener.Stop();
         }
     }
 }
