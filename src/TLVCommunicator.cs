@@ -20,6 +20,8 @@ namespace RTCommunicatorTLV
 
         private Dictionary<byte, Dictionary<byte, HeaterType>> _HeaterTypes;
 
+        private Task _received = Task.CompletedTask;
+
         public bool Initialize(IRTMini8Provider provider)//实现IRTMini8Sender 验证时调用
         {
             if (provider == null) return false;
@@ -113,9 +115,9 @@ namespace RTCommunicatorTLV
         {
             if (data.RawData == null || data.RawData.Length == 0) return;
 
-            // Each message is handled on its own task, so messages can reach the provider out of
-            // order, for example a connect before an earlier disconnect.
-            Task.Factory.StartNew(() =>
+            // Each message is handled on its own task, which runs after the one before it, so
+            // messages reach the provider in the order they came, a connect after its disconnect.
+            _received = _received.ContinueWith(_ =>
             {
                 switch (data.Tag)
                 {

@@ -117,6 +117,13 @@ namespace Tests
                 var count = link.Provider.Of("Mini8DisconnectNotify").Length;
                 Thread.Sleep(1500);
                 Assert.Equal(count, link.Provider.Of("Mini8DisconnectNotify").Length);
+
+                // A host slow over one message still gets the next ones after it, in the device's order.
+                link.Provider.SlowConnect = 5;
+                link.Send(2, 5);
+                link.Send(2, 6);
+                link.Provider.WaitFor("Mini8ConnectNotify", 3);
+                Assert.Equal(new object[] { (byte)4, (byte)5, (byte)6 }, link.Provider.Of("Mini8ConnectNotify"));
             }
         }
 

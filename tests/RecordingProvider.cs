@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -38,7 +39,16 @@ namespace Tests
 
         public void ChannelAlarmNotify(ST_ALARM_Notify alarm) => _calls.Enqueue((nameof(ChannelAlarmNotify), alarm));
 
-        public void Mini8ConnectNotify(byte index) => _calls.Enqueue((nameof(Mini8ConnectNotify), index));
+        /// <summary>
+        /// A module whose connect notice the host takes its time over, as a busy host may.
+        /// </summary>
+        public byte? SlowConnect;
+
+        public void Mini8ConnectNotify(byte index)
+        {
+            if (index == SlowConnect) Task.Delay(300).Wait();
+            _calls.Enqueue((nameof(Mini8ConnectNotify), index));
+        }
 
         public void Mini8DisconnectNotify(byte index) => _calls.Enqueue((nameof(Mini8DisconnectNotify), index));
 
