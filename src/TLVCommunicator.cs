@@ -49,7 +49,7 @@ namespace RTCommunicatorTLV
             if (_client != null) return false;
 
             // Ports below 5000 are rejected along with anything above the ushort range.
-            if ((string.IsNullOrEmpty(ip) || port < 5000) || port > 65535) return false;
+            if (string.IsNullOrEmpty(ip) || port < 5000 || port > 65535) return false;
 
             var client = TlvFactory.GetTlvClient();//create a tlv client obj
 
